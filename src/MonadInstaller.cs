@@ -41,6 +41,8 @@ namespace MonadPrivate {
 
                 Console.WriteLine("Removing old assemblies from the GAC.");
                 FlatUninstallGac(assemblyNames);
+                Console.WriteLine("Installing new assemblies into the GAC.");
+                FlatUpdateGac(assemblyNames);
 
                 Console.WriteLine();
             }
