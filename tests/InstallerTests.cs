@@ -55,4 +55,24 @@ public class InstallerTests {
         Assert.Equal(Config, File.ReadAllText(Path.Combine(fw, "v1.1.4322", "CONFIG", "machine.config.old.1")));
         Assert.Equal(Config, File.ReadAllText(Path.Combine(fw, "v2.0.50727", "CONFIG", "machine.config.old.0")));
     }
+
+    [Fact]
+    public void ReplacesProductAssembliesInTheGacThroughGacutil() {
+        // The older copy sits in a folder that only the uninstall removes.
+        string windir = NewWindir(), gac = Path.Combine(windir, "assembly"), older = Path.Combine(gac, "xunit.abstractions", "1.0");
+        Directory.CreateDirectory(older);
+        Directory.CreateDirectory(Path.Combine(gac, "Other"));
+        File.WriteAllText(Path.Combine(older, "xunit.abstractions.dll"), "older copy");
+        File.WriteAllText(Path.Combine(gac, "Other", "Other.dll"), "not a product");
+        string output = Run(windir, fw => {
+            foreach (string file in new[] { "gacutil.exe", "gacutil.dll", "gacutil.runtimeconfig.json" })
+                File.Copy(Path.Combine(Here, file), Path.Combine(fw, "v2.0.50727", file));
+        });
+
+        Assert.Contains("Found gacutil at", output);
+        Assert.False(Directory.Exists(older));
+        foreach (string name in new[] { "MonadInstaller", "xunit.abstractions" })
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Here, name + ".dll")), File.ReadAllBytes(Path.Combine(gac, name, name + ".dll")));
+        Assert.Equal("not a product", File.ReadAllText(Path.Combine(gac, "Other", "Other.dll")));
+    }
 }
