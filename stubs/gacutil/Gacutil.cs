@@ -15,15 +15,16 @@ namespace MonadPrivate {
             if (args.Length != i + 2)
                 return 1;
 
+            string operand = args[i + 1];
             try {
                 if (args[i] == "-i") {
-                    string dir = Path.Combine(gac, AssemblyName.GetAssemblyName(args[i + 1]).Name);
+                    string dir = Path.Combine(gac, AssemblyName.GetAssemblyName(operand).Name);
                     Directory.CreateDirectory(dir);
-                    File.Copy(args[i + 1], Path.Combine(dir, Path.GetFileName(args[i + 1])), true);
+                    File.Copy(operand, Path.Combine(dir, Path.GetFileName(operand)), true);
                     return 0;
                 }
-                if (args[i] == "-u" && Directory.Exists(Path.Combine(gac, args[i + 1]))) {
-                    Directory.Delete(Path.Combine(gac, args[i + 1]), true);
+                if (args[i] == "-u" && Directory.Exists(Path.Combine(gac, operand))) {
+                    Directory.Delete(Path.Combine(gac, operand), true);
                     return 0;
                 }
             } catch (Exception e) {
