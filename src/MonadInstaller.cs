@@ -159,7 +159,7 @@ namespace MonadPrivate {
 
 
         static int ExecuteShellCommand (string fileName, string arguments, bool block) {
-            Process proc = new Process();
+            using Process proc = new Process();
             proc.EnableRaisingEvents = false;
 
             proc.StartInfo.UseShellExecute = false;
