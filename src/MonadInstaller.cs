@@ -17,10 +17,10 @@ namespace MonadPrivate {
         [STAThread]
         static void Main(string[] args) {
             Process currentProcess  = Process.GetCurrentProcess();
-            ProcessModule  wrapper;
+            ProcessModule  mainModule;
 
-            wrapper = currentProcess.MainModule;
-            String directoryName = Path.GetDirectoryName(wrapper.FileName);
+            mainModule = currentProcess.MainModule;
+            String directoryName = Path.GetDirectoryName(mainModule.FileName);
             // Every loadable assembly under the installer's own folder is treated as a product
             // assembly; each entry is {simple name, full path}.
             RecursiveFindAssemblies(directoryName, assemblyNames);
