@@ -122,15 +122,15 @@ namespace MonadPrivate {
 
             // Removals are collected first because deleting from ChildNodes while enumerating it
             // would break the enumeration.
-            ArrayList arrayList = new ArrayList();
+            ArrayList nodesToRemove = new ArrayList();
 
             foreach (XmlNode child in parentNode.ChildNodes)
                 if (RecursiveRemoveNodes(child)) {
-                    arrayList.Add(child);
+                    nodesToRemove.Add(child);
                 }
 
             // Walks a snapshot array so that RemoveChild does not disturb the loop.
-            foreach (XmlNode child in arrayList.ToArray()) {
+            foreach (XmlNode child in nodesToRemove.ToArray()) {
                 parentNode.RemoveChild(child);
             }
             
